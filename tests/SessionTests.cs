@@ -1,24 +1,13 @@
 using System;
 using System.ServiceModel;
+using Modes.Security.Example;
 using Xunit;
 
 namespace Modes.Security.Tests
 {
-    [ServiceContract(SessionMode = SessionMode.Required)]
-    public interface ISessionService
-    {
-        [OperationContract]
-        string GetSessionId();
-    }
-
-    public class SessionService : ISessionService
-    {
-        public string GetSessionId()
-        {
-            return AspSqlRoleProvider.GetSessionId();
-        }
-    }
-
+    /// <summary>
+    /// Сеанс WCF: служба примера (example/Program.cs) в своем узле.
+    /// </summary>
     public class SessionTests
     {
         [Fact]

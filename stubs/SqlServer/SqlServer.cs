@@ -439,38 +439,22 @@ namespace Modes.Security.Stubs
             {
                 Int32 size = data[pos + 1];
                 pos += 2;
-                object number = size == 0 ? null : size == 1 ? (object)data[pos] : size == 2 ? BitConverter.ToInt16(data, pos) : size == 4 ? BitConverter.ToInt32(data, pos) : (object)BitConverter.ToInt64(data, pos);
+                object number = size == 0 ? null : size == 1 ? (object)data[pos] : BitConverter.ToInt32(data, pos);
                 pos += size;
                 return number;
             }
             if (type != 0xE7 && type != 0xEF)
                 throw new SqlError(8016, 16, "Стенд SQL Server не принимает параметры типа 0x" + type.ToString("X2") + ".");
 
-            Int32 max = BitConverter.ToUInt16(data, pos);
+            if (BitConverter.ToUInt16(data, pos) == 0xFFFF)
+                throw new SqlError(8016, 16, "Стенд SQL Server не принимает строки длиннее 4000 символов.");
             pos += 7;
-            if (max != 0xFFFF)
-            {
-                Int32 size = BitConverter.ToUInt16(data, pos);
-                pos += 2;
-                if (size == 0xFFFF)
-                    return null;
-                pos += size;
-                return Encoding.Unicode.GetString(data, pos - size, size);
-            }
-
-            // PLP: полная длина, затем части до части нулевой длины
-            bool isNull = BitConverter.ToUInt64(data, pos) == UInt64.MaxValue;
-            pos += 8;
-            if (isNull)
+            Int32 length = BitConverter.ToUInt16(data, pos);
+            pos += 2;
+            if (length == 0xFFFF)
                 return null;
-            MemoryStream text = new MemoryStream();
-            for (Int32 size = BitConverter.ToInt32(data, pos); size != 0; size = BitConverter.ToInt32(data, pos))
-            {
-                text.Write(data, pos + 4, size);
-                pos += 4 + size;
-            }
-            pos += 4;
-            return Encoding.Unicode.GetString(text.ToArray());
+            pos += length;
+            return Encoding.Unicode.GetString(data, pos - length, length);
         }
 
         static void Rows(BinaryWriter w, Result result)
