@@ -97,13 +97,8 @@ namespace Modes.Security.Stubs
         {
             Result result = new Result();
             Application app = FindApplication(parameters);
-            Role role = null;
-            User user = null;
-            if (app != null)
-            {
-                app.Roles.TryGetValue(Text(parameters, "@RoleName"), out role);
-                app.Users.TryGetValue(Text(parameters, "@UserName"), out user);
-            }
+            Role role = FindRole(app, Text(parameters, "@RoleName"));
+            User user = FindUser(app, Text(parameters, "@UserName"));
             string[] userNames = Text(parameters, "@UserNames").Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             string[] roleNames = Text(parameters, "@RoleNames").Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
@@ -158,7 +153,7 @@ namespace Modes.Security.Stubs
                     break;
 
                 case "aspnet_usersinroles_removeusersfromroles":
-                    List<User> members = userNames.Select(n => app == null || !app.Users.ContainsKey(n) ? null : app.Users[n]).ToList();
+                    List<User> members = userNames.Select(n => FindUser(app, n)).ToList();
                     List<Role> removed = roleNames.Select(n => FindRole(app, n)).ToList();
                     result.ReturnValue = members.Contains(null) ? 1 : removed.Contains(null) ? 2 :
                         removed.Any(r => members.Any(u => !r.Users.Contains(u))) ? 3 : 0;
@@ -192,11 +187,11 @@ namespace Modes.Security.Stubs
                     break;
 
                 case "aspnet_profile_deleteprofiles":
-                    foreach (string name in userNames)
+                    foreach (User member in userNames.Select(n => FindUser(app, n)))
                     {
-                        if (app != null && app.Users.TryGetValue(name, out user) && user.PropertyNames != null)
+                        if (member != null && member.PropertyNames != null)
                         {
-                            user.PropertyNames = user.PropertyValues = null;
+                            member.PropertyNames = member.PropertyValues = null;
                             result.ReturnValue++;
                         }
                     }
@@ -262,6 +257,14 @@ namespace Modes.Security.Stubs
             if (app != null)
                 app.Roles.TryGetValue(name, out role);
             return role;
+        }
+
+        static User FindUser(Application app, string name)
+        {
+            User user = null;
+            if (app != null)
+                app.Users.TryGetValue(name, out user);
+            return user;
         }
 
         static User GetOrCreateUser(Application app, string name, bool isAnonymous)
@@ -423,7 +426,7 @@ namespace Modes.Security.Stubs
                 throw new SqlError(procedure == "sp_executesql" ? 208 : 2812, 16, procedure == "sp_executesql" ? "Invalid object name 'aspnet_Applications'." : "Could not find stored procedure '" + procedure + "'.");
             Result result = procedure == "sp_executesql" ? catalog.Run((string)values[0], parameters) : catalog.Execute(procedure, parameters);
 
-            if (result.Rows.Count > 0 || result.Columns.Length > 0)
+            if (result.Columns.Length > 0)
                 Rows(w, result);
             else if (result.RowCount >= 0)
                 Done(w, 0xFF, 0x10, result.RowCount);
