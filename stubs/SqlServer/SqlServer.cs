@@ -422,8 +422,6 @@ namespace Modes.Security.Stubs
             }
 
             procedure = Regex.Replace(procedure, @"^(\[?dbo\]?\.)", String.Empty, RegexOptions.IgnoreCase).Trim('[', ']');
-            if (catalog == null)
-                throw new SqlError(procedure == "sp_executesql" ? 208 : 2812, 16, procedure == "sp_executesql" ? "Invalid object name 'aspnet_Applications'." : "Could not find stored procedure '" + procedure + "'.");
             Result result = procedure == "sp_executesql" ? catalog.Run((string)values[0], parameters) : catalog.Execute(procedure, parameters);
 
             if (result.Columns.Length > 0)
