@@ -75,6 +75,7 @@ namespace Modes.Security.Tests
         {
             Create().SetUser(@"corp\ivanov", new string[] { "roles" }, new object[] { new string[] { "Viewers" } });
             AspSqlRoleProvider.SetRoles(DataSource, m_Catalog, Application, 30, new string[] { "Viewers", "Editors" }, new string[] { "Чтение", "Правка" });
+            AspSqlRoleProvider.SetRoles(DataSource, m_Catalog, "Other", 30, new string[] { "Viewers" }, new string[] { "Чужая" });
 
             AspSqlRoleProvider provider = Open();
             Assert.Equal(3, provider.Roles.Count);
@@ -101,6 +102,10 @@ namespace Modes.Security.Tests
             provider.AddUser(new ADUserInfo(@"CORP\Petrov", "1", "1", "Петров", "Инженер", false));
             provider.SetUser(@"corp\ivanov", new string[] { "email", "roles" }, new object[] { "ivanov@corp.local", new string[] { "Admins" } });
             provider.SetUser(@"corp\ivanov", new string[] { "name", "roles" }, new object[] { "Иванов", new string[] { "Viewers" } });
+            provider.AddUser(new ADUserInfo(@"CORP\Ivanov", "1", "1", "Иванов", "Инженер", false));
+            provider.SetUser(@"corp\ivanov", new string[] { "userid" }, new object[] { "42" });
+            Assert.True(provider.GetUserByLogin(@"corp\petrov").InDataBase);
+            Assert.Same(provider.GetUserByLogin(@"corp\ivanov"), provider.GetUserById(42));
 
             provider = Open();
             UserInfo petrov = provider.GetUserByLogin(@"corp\petrov");
@@ -108,6 +113,7 @@ namespace Modes.Security.Tests
             UserInfo ivanov = provider.GetUserByLogin(@"corp\ivanov");
             Assert.Equal(new string[] { "Иванов", "ivanov@corp.local" }, new string[] { ivanov.Name, ivanov.Email });
             Assert.Equal("Viewers", Assert.Single(ivanov.Roles).Name);
+            Assert.Same(ivanov, provider.GetUserById(42));
             Assert.Empty(provider.GetRole("Admins").Users);
         }
 

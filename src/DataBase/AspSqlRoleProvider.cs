@@ -648,7 +648,7 @@ namespace Modes.Security
             {
                 try
                 {
-                    HashSet<string> _roles = new HashSet<string>();
+                    HashSet<string> _roles = new HashSet<string>(user.Roles.Select(r => r.Name.ToLower()));
 
                     SettingsContext context = new SettingsContext();
 
@@ -805,6 +805,10 @@ namespace Modes.Security
 
                             case "comment":
                                 user.Comment = paramValues[i].ToString();
+                                break;
+
+                            case "userid":
+                                user.UserId = Convert.ToInt32(paramValues[i]);
                                 break;
 
                             case "password":
@@ -970,7 +974,7 @@ namespace Modes.Security
 
                     //Создаем пользователя
 
-                    user = new UserInfo(id, userId, String.Empty, String.Empty, String.Empty, String.Empty, String.Empty, false, false);
+                    user = new UserInfo(id, userId, String.Empty, String.Empty, String.Empty, String.Empty, String.Empty, true, false);
 
                     String[] roles = new String[0];
 
@@ -1588,7 +1592,7 @@ namespace Modes.Security
                         SELECT  @ApplicationId = ApplicationId FROM aspnet_Applications WHERE LOWER(@ApplicationName) = LoweredApplicationName
                         IF (@ApplicationId IS NULL)
                             RETURN
-                        UPDATE dbo.aspnet_Roles SET Description = @Description WHERE LoweredRoleName = LOWER(@RoleName) ";
+                        UPDATE dbo.aspnet_Roles SET Description = @Description WHERE LoweredRoleName = LOWER(@RoleName) AND ApplicationId = @ApplicationId ";
 
                     SqlCommand cmd = new SqlCommand(cmdText, oConn);
                     SqlParameter r = new SqlParameter("@ReturnValue", SqlDbType.Int);
