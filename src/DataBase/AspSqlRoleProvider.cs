@@ -425,9 +425,6 @@ namespace Modes.Security
         {
             try
             {
-                string domain = String.Empty;
-                string username = String.Empty;
-
                 lock (m_Users)
                 {
                     foreach (KeyValuePair<string, UserInfo> user in m_Users)
@@ -723,9 +720,6 @@ namespace Modes.Security
                     {
                         if (!String.IsNullOrEmpty(paramNames[i]))
                         {
-                            prop = null;
-                            val = null;
-
                             switch (paramNames[i].ToLower())
                             {
                                 case "email":
@@ -1578,9 +1572,7 @@ namespace Modes.Security
                 "Initial Catalog=" + catalog + ";" +
                 "Integrated Security=SSPI;";
 
-            SqlConnection oConn = null;
-
-            oConn = new SqlConnection(connectionString);
+            SqlConnection oConn = new SqlConnection(connectionString);
 
             oConn.Open();
             try
@@ -1596,7 +1588,6 @@ namespace Modes.Security
 
                     SqlCommand cmd = new SqlCommand(cmdText, oConn);
                     SqlParameter r = new SqlParameter("@ReturnValue", SqlDbType.Int);
-                    SqlDataReader Rdr = null;
 
                     cmd.CommandType = CommandType.Text;
                     cmd.CommandTimeout = timeout;
@@ -1606,19 +1597,7 @@ namespace Modes.Security
                     cmd.Parameters.AddWithValue("@Description", descriptions[i] ?? String.Empty);
                     cmd.Parameters.AddWithValue("@RoleName", roles[i].ToLower());
 
-                    try
-                    {
-                        cmd.ExecuteNonQuery();
-                    }
-                    catch
-                    {
-                        throw;
-                    }
-                    finally
-                    {
-                        if (Rdr != null)
-                            Rdr.Close();
-                    }
+                    cmd.ExecuteNonQuery();
                 }
             }
             catch (Exception e)
