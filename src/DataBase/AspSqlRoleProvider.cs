@@ -148,7 +148,7 @@ namespace Modes.Security
                 {
                     computed = initial;
                     AccessUpdate newComputed = (AccessUpdate)Delegate.Combine(computed, value);
-                    initial = System.Threading.Interlocked.CompareExchange(ref m_OnAccessUpdate, newComputed, computed);
+                    initial = Interlocked.CompareExchange(ref m_OnAccessUpdate, newComputed, computed);
                 } while (initial != computed);
             }
 
@@ -160,7 +160,7 @@ namespace Modes.Security
                 {
                     computed = initial;
                     AccessUpdate newComputed = (AccessUpdate)Delegate.Remove(computed, value);
-                    initial = System.Threading.Interlocked.CompareExchange(ref m_OnAccessUpdate, newComputed, computed);
+                    initial = Interlocked.CompareExchange(ref m_OnAccessUpdate, newComputed, computed);
                 } while (initial != computed);
             }
         }
@@ -178,7 +178,7 @@ namespace Modes.Security
             {
                 List<RoleInfo> roles = new List<RoleInfo>();
 
-                roles.AddRange(m_Roles.Values.ToArray());
+                roles.AddRange(m_Roles.Values);
 
                 return roles;
             }
@@ -193,7 +193,7 @@ namespace Modes.Security
             {
                 List<UserInfo> users = new List<UserInfo>();
 
-                users.AddRange(m_Users.Values.ToArray());
+                users.AddRange(m_Users.Values);
 
                 return users;
             }
@@ -624,7 +624,7 @@ namespace Modes.Security
 
         public void SetUser(string id, string[] paramNames, object[] paramValues)
         {
-            if ((String.IsNullOrEmpty(id)))
+            if (String.IsNullOrEmpty(id))
                 throw new ArgumentNullException("id");
 
             if (paramNames == null)
@@ -1666,10 +1666,6 @@ namespace Modes.Security
                                     dic.Add(rolename.ToLower(), description.Trim());
                             }
                         }
-                    }
-                    catch
-                    {
-                        throw;
                     }
                     finally
                     {
