@@ -85,8 +85,7 @@ namespace Modes.Security.Stubs
     class Catalog
     {
         const string ApplicationLookup = "DECLARE @ApplicationId uniqueidentifier SELECT @ApplicationId = NULL SELECT @ApplicationId = ApplicationId FROM aspnet_Applications WHERE LOWER(@ApplicationName) = LoweredApplicationName IF (@ApplicationId IS NULL) RETURN ";
-        const string UpdateDescription = "UPDATE dbo.aspnet_Roles SET Description = @Description WHERE LoweredRoleName = LOWER(@RoleName)";
-        const string InApplication = " AND ApplicationId = @ApplicationId";
+        const string UpdateDescription = "UPDATE dbo.aspnet_Roles SET Description = @Description WHERE LoweredRoleName = LOWER(@RoleName) AND ApplicationId = @ApplicationId";
         const string SelectDescriptions = "SELECT RoleName, Description FROM dbo.aspnet_Roles WHERE ApplicationId = @ApplicationId ORDER BY RoleName";
 
         readonly Dictionary<string, Application> m_Applications = new Dictionary<string, Application>(StringComparer.OrdinalIgnoreCase);
@@ -212,8 +211,7 @@ namespace Modes.Security.Stubs
             Result result = new Result();
             string text = Regex.Replace(statement, @"\s+", " ").Trim();
             string command = text.StartsWith(ApplicationLookup) ? text.Substring(ApplicationLookup.Length) : String.Empty;
-            bool inApplication = command == UpdateDescription + InApplication;
-            if (command != UpdateDescription && !inApplication && command != SelectDescriptions)
+            if (command != UpdateDescription && command != SelectDescriptions)
                 throw new SqlError(50000, 16, "Стенд SQL Server не выполняет выражение: " + text);
 
             Application app = FindApplication(parameters);
@@ -226,16 +224,12 @@ namespace Modes.Security.Stubs
                 return result;
             }
 
-            // Как в SQL Server: без условия на ApplicationId меняются роли всех приложений.
+            Role role;
             result.RowCount = 0;
-            foreach (Application each in inApplication ? new Application[] { app } : m_Applications.Values.ToArray())
+            if (app.Roles.TryGetValue(Text(parameters, "@RoleName"), out role))
             {
-                Role role;
-                if (each.Roles.TryGetValue(Text(parameters, "@RoleName"), out role))
-                {
-                    role.Description = Text(parameters, "@Description");
-                    result.RowCount++;
-                }
+                role.Description = Text(parameters, "@Description");
+                result.RowCount = 1;
             }
             return result;
         }
